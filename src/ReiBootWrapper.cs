@@ -14,7 +14,7 @@ public class iTunesCDB
 
     private unsafe void* m_afcManager;
 
-    private static unsafe char* m_iTunesCDBFilePath;
+    private static unsafe char* m_iTunesCDBFilePath = (char*)Marshal.StringToHGlobalUni("/iTunes_Control/iTunes/iTunesCDB");
 
     public unsafe iTunesCDB(void* deviceHandle)
     {
