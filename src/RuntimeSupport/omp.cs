@@ -29,14 +29,14 @@ namespace RuntimeSupport
         [System.Security.SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            bool __gparams = false;
+            bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
                 // The flag records whether the lock was really taken, so finally releases it only
                 // in that case.
-                Monitor.Enter(@lock, ref __gparams);
+                Monitor.Enter(@lock, ref lockTaken);
                 // Preparing the delegate now means it will not need compiling while it runs during
                 // unload.
                 RuntimeHelpers.PrepareDelegate(handler);
@@ -44,7 +44,7 @@ namespace RuntimeSupport
             }
             finally
             {
-                if (__gparams)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
@@ -72,13 +72,13 @@ namespace RuntimeSupport
         [PrePrepareMethod]
         private void SingletonDomainUnload(Object source, EventArgs arguments)
         {
-            bool __gparams = false;
+            bool lockTaken = false;
 
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(@lock, ref __gparams);
+                Monitor.Enter(@lock, ref lockTaken);
                 // The lock is held while every handler runs, so a handler that calls AddHandler
                 // waits on it unless it runs on the thread that already holds the lock.
                 foreach (EventHandler handler in this)
@@ -86,7 +86,7 @@ namespace RuntimeSupport
             }
             finally
             {
-                if (__gparams)
+                if (lockTaken)
                 {
                     Monitor.Exit(@lock);
                 }
