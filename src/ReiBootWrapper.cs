@@ -93,14 +93,14 @@ public class ReiBootWrapper
     }
 
     [SpecialName]
-    protected void raise_DeviceModeChangeEvent(object value0, DeviceModeChangedArgs value1)
+    protected void raise_DeviceModeChangeEvent(object sender, DeviceModeChangedArgs args)
     {
         // Copying to a local first means a handler removed on another thread after the null check
         // is still safe to invoke.
-        DeviceModeChangeEventHandle deviceModeChangeEventHandle = this.deviceModeChangeHandler;
-        if (deviceModeChangeEventHandle != null)
+        DeviceModeChangeEventHandle handler = this.deviceModeChangeHandler;
+        if (handler != null)
         {
-            deviceModeChangeEventHandle(value0, value1);
+            handler(sender, args);
         }
     }
 
@@ -128,10 +128,10 @@ public class ReiBootWrapper
 
     public void OnDeviceModeChanged(object sender, DeviceModeChangedArgs args)
     {
-        DeviceModeChangeEventHandle deviceModeChangeEventHandle = this.deviceModeChangeHandler;
-        if (deviceModeChangeEventHandle != null)
+        DeviceModeChangeEventHandle handler = this.deviceModeChangeHandler;
+        if (handler != null)
         {
-            deviceModeChangeEventHandle(sender, args);
+            handler(sender, args);
         }
     }
 
