@@ -14,13 +14,13 @@ namespace std
 		[SpecialName]
 		public static unsafe void Copy(exception_ptr* to, exception_ptr* from)
 		{
-			Module1.__ExceptionPtrCopy((void*)to, (void*)from);
+			Module1.__ExceptionPtrCopy(to, from);
 		}
 
 		[SpecialName]
 		public static unsafe void Destroy(exception_ptr* p)
 		{
-			Module1.__ExceptionPtrDestroy((void*)p);
+			Module1.__ExceptionPtrDestroy(p);
 		}
 	}
 }
