@@ -29,10 +29,9 @@ public class iTunesCDB
         // -1 is returned without touching the device when the handle is null; any other value
         // comes from the native call.
         int result = -1;
-        void* ptr = this.m_deviceHandle;
-        if (ptr != null)
+        if (this.m_deviceHandle != null)
         {
-            result = Module1.UpdateItunesCDB(ptr);
+            result = Module1.UpdateItunesCDB(this.m_deviceHandle);
         }
         return result;
     }
@@ -54,7 +53,7 @@ public class ReiBootWrapper
     protected static ReiBootWrapper _instance = null;
 
     protected static Mutex _mut = new Mutex();
-    private DeviceService.DeviceModeChangeEventHandle deviceModeChangeHandler;
+    private DeviceModeChangeEventHandle deviceModeChangeHandler;
 
     public unsafe int Repair(int deviceHandle)
     {
@@ -69,7 +68,7 @@ public class ReiBootWrapper
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    public unsafe bool IsDeviceLocked(int deviceHandle)
+    public bool IsDeviceLocked(int deviceHandle)
     {
         // A connect result of -2 alone counts as locked; every other result, including other
         // failures, reads as not locked.
